@@ -2,8 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace FieldConsole.Core;
 
-public enum AdminState { Unchanged, Enable, Disable }
-
 public static class NetworkPlans
 {
     static readonly Regex Physical = new(@"^(?:FastEthernet|GigabitEthernet) \d+(?:/\d+){1,2}$", RegexOptions.IgnoreCase);
@@ -170,7 +168,7 @@ public static class NetworkPlans
         // Either both fields are empty or both are filled; since == binds tighter, this reads
         // (address.Length==0) == (mask.Length==0).
         Require(address.Length==0==(mask.Length==0),"网关 IP 和掩码需要一起填写。");
-        if(address.Length==0&&state==AdminState.Unchanged)return;
+        if(address.Length==0&&state==AdminState.Keep)return;
         var svi="interface VLAN "+id;var commands=new List<string>();
         if(address.Length>0){Address(c,svi,address,mask);var text="ip address "+address+" "+mask;if(!Lines(Block(c,svi)).Contains(text)){commands.Add(text);d.Checks.Add(new(svi,text,"ip"));d.Changes.Add(svi+" 地址改为 "+address+" / "+mask);}}
         else Require(Block(c,svi)!=null,"该 VLAN 尚无三层接口，请填写网关 IP 和掩码。");
@@ -331,7 +329,7 @@ public static class NetworkPlans
         }
         public void Admin(string header,AdminState state,List<string> commands)
         {
-            Require(Enum.IsDefined(state),"无效的端口状态。");if(state==AdminState.Unchanged)return;
+            Require(Enum.IsDefined(state),"无效的端口状态。");if(state==AdminState.Keep)return;
             // Nothing is done when the shutdown line already matches the requested state.
             if(NetworkPlans.Lines(NetworkPlans.Block(config,header)).Contains("shutdown")==(state==AdminState.Disable))return;
             commands.Add(state==AdminState.Disable?"shutdown":"no shutdown");Checks.Add(new(header,"shutdown",state==AdminState.Disable?"line":"line-absent"));

@@ -68,7 +68,7 @@ public partial class NetworkConfigView
     /// </summary>
     private AdminState State => _fields.TryGetValue("state", out var f) && f is System.Windows.Controls.ComboBox b
         ? (AdminState)Math.Max(b.SelectedIndex, 0)
-        : AdminState.Preserve;
+        : AdminState.Keep;
     private void CreateForm() {
         // Adding controls and setting their Text or SelectedIndex raises the change handlers. This
         // flag keeps those handlers from clearing the plan or refilling fields in the middle of a
