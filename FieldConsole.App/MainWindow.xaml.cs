@@ -562,10 +562,10 @@ public partial class MainWindow : Window
             SetBackup(backup,path);
             var before=RouterConfig.Parse(backup.Running,_session.Profile);
             var output=await _session.SaveStartupAsync(token);
-            var running=RouterConfig.Parse(await _session.CommandAsync("show startup-config",token),_session.Profile);
+            var startup=RouterConfig.Parse(await _session.CommandAsync("show startup-config",token),_session.Profile);
             // A hash mismatch means the save cannot be confirmed. _pendingChange stays set, so
             // closing or disconnecting still asks first.
-            if(before.Hash!=running.Hash)throw new InvalidDataException("write 已发送，但启动配置与运行配置回读不一致。请人工检查，不能确认保存成功。");
+            if(before.Hash!=startup.Hash)throw new InvalidDataException("write 已发送，但启动配置与运行配置回读不一致。请人工检查，不能确认保存成功。");
             _pendingChange=false;Log("write 完成，启动配置回读校验一致。"+output);
         });
     }

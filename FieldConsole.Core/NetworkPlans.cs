@@ -187,18 +187,18 @@ public static class NetworkPlans
     });
     public static ChangePlan Trunk(RouterConfig c,string port,string vlans,string native,bool confirmedL2)=>Make(c,"Trunk 上联",d=>
     {
-        var p=Port(c,port);L2(c,p,confirmedL2);var ids=VlanList(vlans);var native_id=Vlan(native);
-        foreach(var id in ids)VlanExists(c,id);Require(ids.Contains(native_id),"Native VLAN 必须包含在本次允许列表中。");
-        var value=CompactVlans(ids);var allowed=new ConfigAssertion(p.Header,value,"trunk");var nativeCheck=new ConfigAssertion(p.Header,native_id.ToString(),"native");
+        var p=Port(c,port);L2(c,p,confirmedL2);var ids=VlanList(vlans);var nativeId=Vlan(native);
+        foreach(var id in ids)VlanExists(c,id);Require(ids.Contains(nativeId),"Native VLAN 必须包含在本次允许列表中。");
+        var value=CompactVlans(ids);var allowed=new ConfigAssertion(p.Header,value,"trunk");var nativeCheck=new ConfigAssertion(p.Header,nativeId.ToString(),"native");
         // The plan is refused only when both the allowed list and the native VLAN already match;
         // if either differs, all four commands are sent again.
         Require(!Verify(c,allowed)||!Verify(c,nativeCheck),"Trunk 配置已经一致。");
         // The allowed list is cleared by the profile's ClearTrunk command and then rebuilt with
         // "add", so the result replaces the old list instead of merging with it. That is why the
         // change text warns of a short traffic break.
-        d.Interface(p.Header,["switchport mode trunk",c.Profile.NativePrefix+native_id,c.Profile.ClearTrunk,"switchport trunk allowed vlan add "+value]);
+        d.Interface(p.Header,["switchport mode trunk",c.Profile.NativePrefix+nativeId,c.Profile.ClearTrunk,"switchport trunk allowed vlan add "+value]);
         d.Checks.Add(allowed);d.Checks.Add(nativeCheck);
-        d.Changes.Add(port+" 改为 Trunk；允许列表替换为 "+value+"；Native VLAN "+native_id+"。列表重建期间流量会短暂中断。");
+        d.Changes.Add(port+" 改为 Trunk；允许列表替换为 "+value+"；Native VLAN "+nativeId+"。列表重建期间流量会短暂中断。");
     });
     public static ChangePlan Uplink(RouterConfig c,string port,string address,string mask,string description,AdminState state,bool confirmedRouted)=>Make(c,"静态 IPv4 上联",d=>
     {

@@ -17,8 +17,8 @@ public sealed class UpdateClient : IDisposable
     {
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.Timeout = TimeSpan.FromMinutes(20);
-        using Stream? assembly = typeof(UpdateClient).Assembly.GetManifestResourceStream("FieldConsole.Deployment.UpdatePublicKey.pem");
-        using StreamReader reader = new(assembly!);
+        using Stream? resource = typeof(UpdateClient).Assembly.GetManifestResourceStream("FieldConsole.Deployment.UpdatePublicKey.pem");
+        using StreamReader reader = new(resource!);
         _publicKey = publicKey ?? reader.ReadToEnd();
     }
 
