@@ -455,7 +455,7 @@ public partial class MainWindow : Window
             _importDialect=DeviceProfile.Detect(backup.Version).Dialect;
             // The dialect check runs here only when connected. ImportPlan_Click repeats it against
             // the read config, because a backup may be loaded before connecting.
-            if(Ready&& DeviceProfile.Detect(backup.Version).Dialect!=_session!.Profile.Dialect)
+            if(Ready&& _importDialect!=_session!.Profile.Dialect)
                 throw new InvalidDataException("备份文件的命令系统与当前设备不一致，不能直接导入。");
             _importText=backup.Running;ImportPathText.Text=path+"（运行配置）";
         }

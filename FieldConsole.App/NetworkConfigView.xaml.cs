@@ -76,11 +76,10 @@ public partial class NetworkConfigView
         _loading = true;
         try {
             _fields.Clear(); FieldsPanel.Children.Clear();
-            int kind = FeatureBox.SelectedIndex;
             // This matches physical ports such as "GigabitEthernet 0/1" or "FastEthernet 0/0/1",
             // with a space before the numbers. VLAN interfaces are excluded.
             ConfigBlock[] ports = _config?.Interfaces.Where(b => System.Text.RegularExpressions.Regex.IsMatch(b.Name, "^(?:FastEthernet|GigabitEthernet) \\d+(?:/\\d+){1,2}$")).ToArray() ?? [];
-            switch (kind) {
+            switch (FeatureBox.SelectedIndex) {
                 case 0: Text("vlan", "VLAN ID（1-4094）"); Text("name", "VLAN 名称（留空保持）"); Text("address", "网关 IPv4（可选）"); Text("mask", "网关子网掩码（可选）"); Admin(); break;
                 // Ports that already carry switchport lines sort first, since true orders before
                 // false when descending.

@@ -100,8 +100,7 @@ public sealed class CliSession : IDisposable
         finally { _mutex.Release(); }
         // This runs after the mutex is released because CommandAsync takes the mutex itself and
         // needs IsReady already set.
-        string ver = await CommandAsync("show version", token);
-        Version = ver; Profile = DeviceProfile.Detect(Version);
+        Version = await CommandAsync("show version", token); Profile = DeviceProfile.Detect(Version);
     }
 
     static void ValidateCredential(string value)

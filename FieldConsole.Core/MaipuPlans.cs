@@ -59,10 +59,9 @@ internal static class MaipuPlans
         expected.Add(new(s.Header, "shutdown", "line"));
         expected.Add(new(t.Header, "shutdown", "line-absent"));
         expected.Add(new(t.Header, "", "routed"));
-        var profile = c.Profile;
         return new("WAN 迁移：" + source + " -> " + target, c.Hash,
-            [.. cmds.Select(profile.Command)], [.. new string[] {
-                "源接口关闭并移除地址；空闲目标接口切换为三层，接收原 IPv4 和已适配的 OSPF 参数。" }],
+            [.. cmds.Select(c.Profile.Command)],
+            ["源接口关闭并移除地址；空闲目标接口切换为三层，接收原 IPv4 和已适配的 OSPF 参数。"],
             issues, source, target, addr.FirstOrDefault()) {
             Dialect = DeviceDialect.Maipu, Assertions = expected
         };

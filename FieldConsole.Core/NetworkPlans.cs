@@ -47,7 +47,7 @@ public static class NetworkPlans
         var value=Ipv4(text);
         var first=value>>24;
         // Rejects 0.x, 127.x, multicast and above (224 and higher) and link-local 169.254/16.
-        Require(first>0 && first<224 && value>>24!=127 && (value&0xFFFF0000)!=0xA9FE0000,"请输入可路由的单播 IPv4 地址。");
+        Require(first>0 && first<224 && first!=127 && (value&0xFFFF0000)!=0xA9FE0000,"请输入可路由的单播 IPv4 地址。");
         return value;
     }
     static int Vlan(string text)

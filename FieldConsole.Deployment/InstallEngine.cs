@@ -79,8 +79,7 @@ public sealed class InstallEngine(
         {
             throw new IOException("安装包版本较旧，不能覆盖当前版本。");
         }
-        PackageFile[] packageFiles = package.Files;
-        long needed = packageFiles.Sum(f => f.Size);
+        long needed = package.Files.Sum(f => f.Size);
         var drive = new DriveInfo(Path.GetPathRoot(root)!);
         // Room for the unpacked files, two copies of the installer (temporary copy plus backup of
         // the old one) and 64 MB slack. Example: 500 MB files and a 40 MB installer need 644 MB.
@@ -132,7 +131,7 @@ public sealed class InstallEngine(
                 long completed = 0; var buffer = new byte[1 << 17];
                 var timer = System.Diagnostics.Stopwatch.StartNew();
                 long lastReport = -100;
-                foreach (var wanted in packageFiles)
+                foreach (var wanted in package.Files)
                 {
                     token.ThrowIfCancellationRequested();
                     if (!entries.TryGetValue(wanted.Path, out var entry) || entry.Length != wanted.Size)
@@ -218,7 +217,7 @@ public sealed class InstallEngine(
             // A failed install removes only the files it listed in its own fresh version folder;
             // earlier versions are not touched.
             if (!finished)
-                InstallLayout.DeleteOwned(versionRoot, packageFiles.Select(f => f.Path).Append(".files.json"));
+                InstallLayout.DeleteOwned(versionRoot, package.Files.Select(f => f.Path).Append(".files.json"));
             if (File.Exists(temporaryExe)) File.Delete(temporaryExe);
             if (File.Exists(backupExe)) File.Delete(backupExe);
         }
